@@ -25,3 +25,9 @@ public interface IObjectSource
     /// <summary>true si la fuente pide que se respete el Retry-After.</summary>
     bool HonorsRetryAfter { get; }
 }
+
+/// <summary>
+/// Donde bajar un objeto: la URL y el rango de bytes a pedir (<c>From</c>..<c>To</c>, ambos
+/// incluidos; <c>To</c> null = hasta el final). Sin rango cuando From es 0 y To null.
+/// </summary>
+public readonly record struct ObjectLocation(string Url, long From, long? To);

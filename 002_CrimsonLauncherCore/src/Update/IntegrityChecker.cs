@@ -46,3 +46,12 @@ public static class IntegrityChecker
         return tampered;
     }
 }
+
+/// <summary>Critical files still damaged after the repair pass.</summary>
+public sealed class IntegrityRepairException : Exception
+{
+    public int Count { get; }
+
+    public IntegrityRepairException(int count)
+        : base($"{count} critical file(s) are still damaged after the repair pass.") => Count = count;
+}

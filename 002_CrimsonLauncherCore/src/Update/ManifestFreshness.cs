@@ -11,6 +11,13 @@ public sealed class ManifestRolledBackException : Exception
     /// passes.
     /// </summary>
     public long LastApplied { get; }
+
+    public ManifestRolledBackException(long? offered, long lastApplied)
+        : base($"Manifest sequence {offered?.ToString() ?? "(none)"} is older than the installed {lastApplied}.")
+    {
+        Offered = offered;
+        LastApplied = lastApplied;
+    }
 }
 
 /// <summary>

@@ -115,4 +115,37 @@ public sealed class MirrorIndexStaleException : Exception
 {
     public long IndexSequence { get; }
     public long ManifestSequence { get; }
+
+    public MirrorIndexStaleException(long indexSequence, long manifestSequence)
+        : base($"Mirror index sequence {indexSequence} is older than the manifest's {manifestSequence}.")
+    {
+        IndexSequence = indexSequence;
+        ManifestSequence = manifestSequence;
+    }
+}
+
+/// <summary>The origin failed and the mirror fallback failed too; both failures are kept.</summary>
+public sealed class MirrorFallbackFailedException : Exception
+{
+    public Exception CdnFailure { get; }
+    public Exception MirrorFailure { get; }
+
+    public MirrorFallbackFailedException(Exception cdnFailure, Exception mirrorFailure)
+        : base($"Origin failed ({cdnFailure.Message}); mirror failed too ({mirrorFailure.Message}).", mirrorFailure)
+    {
+        CdnFailure = cdnFailure;
+        MirrorFailure = mirrorFailure;
+    }
+}
+
+/// <summary>The mirror answered a range request with the whole asset (200) instead of 206.</summary>
+public sealed class MirrorRangeIgnoredException : Exception
+{
+    public MirrorRangeIgnoredException(string message) : base(message) { }
+}
+
+/// <summary>The mirror's Content-Range is not the range that was asked for.</summary>
+public sealed class MirrorContentRangeMismatchException : Exception
+{
+    public MirrorContentRangeMismatchException(string message) : base(message) { }
 }

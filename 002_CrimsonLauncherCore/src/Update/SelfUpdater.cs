@@ -141,7 +141,7 @@ public sealed class SelfUpdater
         var localHash = SelfUpdateDecision.NeedsLocalHash(currentVersion, info.Version)
             ? await ExeHashCache.GetAsync(currentExePath, ct).ConfigureAwait(false)
             : null;
-        if (SelfUpdateDecision.Decide(currentVersion, info.Version, info.Sha256, localHash) == SelfUpdateDecisionResult.Current)
+        if (SelfUpdateDecision.Decide(currentVersion, info.Version, info.Sha256, localHash) == SelfUpdateAction.None)
             return new SelfUpdateResult(SelfUpdateStatus.UpToDate, currentVersion.ToString(), null);
 
         var latest = Version.Parse(info.Version);

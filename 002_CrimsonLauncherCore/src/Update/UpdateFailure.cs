@@ -160,3 +160,9 @@ public static class UpdateFailure
                                            " Tampoco se pudo contactar al servidor de respaldo.");
     }
 }
+
+/// <summary>The game's launch target could not be started.</summary>
+public sealed class GameLaunchException : Exception
+{
+    public GameLaunchException(string message) : base(message) { }
+}
