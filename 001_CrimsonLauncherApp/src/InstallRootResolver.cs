@@ -33,10 +33,10 @@ public static class InstallRootResolver
         var settings = LauncherSettings.Load();
         var exeDir = AppContext.BaseDirectory;
         return Normalise(InstallRootDecision.Resolve(
-            requested: requested,
-            remembered: settings.IsInstalled ? settings.InstallRoot : null,
+            explicitArg: requested,
+            savedRoot: settings.IsInstalled ? settings.InstallRoot : null,
             exeDir: exeDir,
-            exeDirInstalled: File.Exists(Path.Combine(exeDir, ".crimson", "installed.json")),
+            exeDirHasBundle: File.Exists(Path.Combine(exeDir, ".crimson", "installed.json")),
             defaultRoot: Installer.DefaultInstallRoot));
     }
 

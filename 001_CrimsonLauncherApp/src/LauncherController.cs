@@ -73,7 +73,7 @@ public sealed class LauncherController
         if (tampered.Count > 0)
         {
             // Sizes are summed as long so a large repair total cannot overflow.
-            progress.Report(new UpdateProgress(UpdatePhase.Verify, 0, tampered.Sum(f => (long)f.Size),
+            progress.Report(new UpdateProgress(UpdatePhase.Verifying, 0, tampered.Sum(f => (long)f.Size),
                 0, tampered.Count, ""));
 
             // Forget the recorded state of the failed files, then re-run the ordinary updater pass.
@@ -164,6 +164,13 @@ public sealed class LauncherController
         };
         psi.Environment["CRIMSON_LAUNCH_TOKEN"] = token;
         psi.Environment["CRIMSON_LAUNCH_TS"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
+
+        // Downloaded files carry no execute bit.
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(target, File.GetUnixFileMode(target)
+                | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
+        }
 
         return Process.Start(psi)
             ?? throw new GameLaunchException("Failed to start the game process.");
