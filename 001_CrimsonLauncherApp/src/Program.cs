@@ -52,6 +52,12 @@ public static class Program
                 await controller.PrepareAsync(progress, cts.Token);
             }
 
+            if (controller.LastManifestSource == ManifestSource.Mirror)
+            {
+                Console.WriteLine(Textos.T("The main update server could not be reached: the files came from the backup server.",
+                    "No se pudo contactar al servidor principal: los archivos vinieron del servidor de respaldo."));
+            }
+
             settings.InstallRoot = root;
             settings.Save();
             LauncherLog.Note($"pass finished: {root}");

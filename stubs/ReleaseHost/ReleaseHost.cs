@@ -25,8 +25,9 @@ public static class ReleaseHost
                 Console.WriteLine($"private {priv}");
                 return 0;
             case "publish" when positional.Count == 3:
-                var manifest = Publish(positional[1], positional[2], One("key"), One("version"), One("launch"),
-                    Many("critical"), Many("install-only"));
+                var version = One("version");
+                var manifest = Publish(positional[1], positional[2], One("key"), version, One("launch"),
+                    Many("critical"), Many("install-only"), options.ContainsKey("tag") ? One("tag") : "v" + version);
                 Console.WriteLine($"published {manifest.Version} (sequence {manifest.Sequence}, {manifest.Files.Count} files)");
                 return 0;
             case "serve" when positional.Count == 2:
@@ -37,7 +38,7 @@ public static class ReleaseHost
             default:
                 Console.Error.WriteLine("""
                     usage: keygen
-                           publish GAME_DIR OUT_DIR --key PRIVATE --version V --launch REL_PATH [--critical REL_PATH]... [--install-only REL_PATH]...
+                           publish GAME_DIR OUT_DIR --key PRIVATE --version V --launch REL_PATH [--critical REL_PATH]... [--install-only REL_PATH]... [--tag TAG]
                            serve DIR --urls http://127.0.0.1:PORT
                     """);
                 return 2;
@@ -46,10 +47,12 @@ public static class ReleaseHost
 
     /// <summary>
     /// Writes <c>objects/&lt;sha256&gt;</c>, <c>manifest.lock</c> and <c>manifest.lock.sig</c> for
-    /// the files of <paramref name="gameDir"/> into <paramref name="outDir"/>.
+    /// the files of <paramref name="gameDir"/> into <paramref name="outDir"/>, and the mirror layout
+    /// under <c>outDir/mirror</c>: one layer asset for <paramref name="tag"/>, mirror-index.json
+    /// and the same signed manifest.
     /// </summary>
     public static ReleaseManifest Publish(string gameDir, string outDir, string privateKey, string version,
-        string launchTarget, IReadOnlyCollection<string> critical, IReadOnlyCollection<string> installOnly)
+        string launchTarget, IReadOnlyCollection<string> critical, IReadOnlyCollection<string> installOnly, string tag)
     {
         var objects = Directory.CreateDirectory(Path.Combine(outDir, "objects")).FullName;
         var files = new List<ManifestFile>();
@@ -75,7 +78,23 @@ public static class ReleaseHost
             LaunchTarget = launchTarget,
             Files = files,
         };
-        WriteSigned(lockPath, manifest.ToUtf8Bytes(), privateKey);
+        var manifestBytes = manifest.ToUtf8Bytes();
+        WriteSigned(lockPath, manifestBytes, privateKey);
+
+        var layerDir = Directory.CreateDirectory(Path.Combine(outDir, "mirror", "releases", "download", tag)).FullName;
+        var index = new MirrorIndex { Sequence = manifest.Sequence.Value };
+        using (var layer = File.Create(Path.Combine(layerDir, "layer-0.bin")))
+        {
+            foreach (var file in files.Where(f => f.Size > 0 && !index.Objects.ContainsKey(f.Sha256)))
+            {
+                index.Objects[file.Sha256] = new MirrorIndexEntry { Tag = tag, Asset = "layer-0.bin", Offset = layer.Position, Length = file.Size };
+                layer.Write(File.ReadAllBytes(Path.Combine(objects, file.Sha256)));
+            }
+        }
+
+        var latest = Directory.CreateDirectory(Path.Combine(outDir, "mirror", "releases", "latest", "download")).FullName;
+        WriteSigned(Path.Combine(latest, "manifest.lock"), manifestBytes, privateKey);
+        File.WriteAllBytes(Path.Combine(latest, "mirror-index.json"), System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(index));
         return manifest;
     }
 

@@ -45,7 +45,7 @@ public sealed class ReleaseFixture : IAsyncDisposable
     public string Installed(string rel) => File.ReadAllText(Path.Combine(Root, rel));
 
     public ReleaseManifest Publish(string version = "1.0.0", params string[] installOnly)
-        => ReleaseHost.Publish(GameDir, OutDir, Key.Private, version, "bin/client.sh", ["data/core.pak", .. installOnly], installOnly);
+        => ReleaseHost.Publish(GameDir, OutDir, Key.Private, version, "bin/client.sh", ["data/core.pak", .. installOnly], installOnly, "v" + version);
 
     public async Task<ReleaseFixture> ServeAsync()
     {

@@ -17,3 +17,24 @@ internal sealed class CdnObjectSource(string baseUrl) : IObjectSource
     public bool HandlesEmptyObjectsLocally => false;
     public bool HonorsRetryAfter => true;
 }
+
+/// <summary>
+/// The mirror's release layers: each object is a byte range of a layer asset
+/// (<c>releases/download/{tag}/{asset}</c>), found through <see cref="MirrorIndex"/>. Only a 206
+/// with exactly the asked range is accepted; empty objects have no entry and are written locally.
+/// </summary>
+internal sealed class MirrorObjectSource(string mirrorBaseUrl, MirrorIndex index) : IObjectSource
+{
+    private readonly string _mirrorBaseUrl = mirrorBaseUrl.TrimEnd('/');
+
+    public ObjectLocation Resolve(ManifestFile file, long have)
+    {
+        var entry = index.Resolve(file.Sha256, file.Size);
+        return new($"{_mirrorBaseUrl}/releases/download/{entry.Tag}/{entry.Asset}",
+            entry.Offset + have, entry.Offset + entry.Length - 1);
+    }
+
+    public bool RequiresPartialContent => true;
+    public bool HandlesEmptyObjectsLocally => true;
+    public bool HonorsRetryAfter => false;
+}

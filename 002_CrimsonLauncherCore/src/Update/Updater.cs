@@ -52,22 +52,50 @@ public sealed class Updater
 
     /// <summary>
     /// The verified manifest: a fresh <see cref="ManifestCache"/> entry, else manifest.lock and
-    /// its signature from the origin. A manifest older than the installed state is refused.
+    /// its signature from the origin. A manifest older than the installed state is refused. When
+    /// the origin can't be reached, the mirror's latest release and its index are used instead.
     /// </summary>
     public async Task<ReleaseManifest> FetchVerifiedManifestAsync(CancellationToken ct)
     {
         var cache = new ManifestCache(_crimsonDir);
-        var manifest = ParseCached(cache);
-        if (manifest is null)
+        if (ParseCached(cache) is { } cached) return RefuseRollback(cached);
+
+        try
         {
             var (body, etag) = await GetSignedAsync(_options.BaseUrl.TrimEnd('/') + "/manifest.lock", ct).ConfigureAwait(false);
-            manifest = RefuseRollback(ReleaseManifest.Parse(body));
+            var manifest = RefuseRollback(ReleaseManifest.Parse(body));
             cache.Write(body, etag ?? "");
             LastManifestSource = ManifestSource.Cdn;
             return manifest;
         }
+        catch (Exception cdnFailure) when (cdnFailure is HttpRequestException
+            || (cdnFailure is OperationCanceledException && !ct.IsCancellationRequested))
+        {
+            LauncherLog.Note($"the release origin failed ({cdnFailure.Message}); trying the mirror");
+            try
+            {
+                return await FetchFromMirrorAsync(ct).ConfigureAwait(false);
+            }
+            catch (Exception mirrorFailure) when (!ct.IsCancellationRequested)
+            {
+                throw new MirrorFallbackFailedException(cdnFailure, mirrorFailure);
+            }
+        }
+    }
 
-        return RefuseRollback(manifest);
+    /// <summary>The mirror's latest signed manifest; its objects then come from the mirror's layers.</summary>
+    private async Task<ReleaseManifest> FetchFromMirrorAsync(CancellationToken ct)
+    {
+        var latest = _options.MirrorBaseUrl.TrimEnd('/') + "/releases/latest/download/";
+        var (body, _) = await GetSignedAsync(latest + "manifest.lock", ct).ConfigureAwait(false);
+        var manifest = RefuseRollback(ReleaseManifest.Parse(body));
+        var index = MirrorIndex.Parse(await _http.GetByteArrayAsync(latest + "mirror-index.json", ct).ConfigureAwait(false));
+        if (manifest.Sequence is { } sequence && index.Sequence < sequence)
+            throw new MirrorIndexStaleException(index.Sequence, sequence);
+
+        _source = new MirrorObjectSource(_options.MirrorBaseUrl, index);
+        LastManifestSource = ManifestSource.Mirror;
+        return manifest;
     }
 
     /// <summary>
