@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Reflection;
 using CrimsonLauncher.Core.Diagnostics;
 using CrimsonLauncher.Core.Localization;
 using CrimsonLauncher.Core.Update;
@@ -5,7 +7,8 @@ using CrimsonLauncher.Core.Update;
 namespace CrimsonLauncher.App;
 
 /// <summary>
-/// The start: <c>CrimsonLauncher</c> (prepare the game, then launch it),
+/// The start: <c>CrimsonLauncher</c> (self-update, news, server status, prepare the game, then
+/// launch it),
 /// <c>--headless --install DIR</c> (install or update DIR) and <c>--headless --install-full DIR</c>
 /// (state rebuilt from the files on disk, then what is missing or wrong fetched).
 /// </summary>
@@ -25,6 +28,9 @@ public static class Program
             return 1;
         }
 
+        var exePath = Environment.ProcessPath;
+        if (exePath is not null) SelfUpdater.CleanupOldExe(exePath);
+
         using var cts = new CancellationTokenSource();
         Console.CancelKeyPress += (_, e) =>
         {
@@ -36,6 +42,17 @@ public static class Program
         {
             var root = InstallRootResolver.Resolve(args, headless);
             var baseUrl = LauncherConfig.ResolveBaseUrl(AppContext.BaseDirectory, settings.BaseUrl);
+            if (!headless)
+            {
+                using var http = new HttpClient { Timeout = Updater.ManifestAttemptBudget };
+                if (exePath is not null && await SelfUpdateAsync(http, baseUrl, exePath, argv, cts.Token))
+                {
+                    return 0;
+                }
+
+                await ShowNewsAsync(http, baseUrl, cts.Token);
+                await ShowServerStatusAsync(http, baseUrl, cts.Token);
+            }
             var controller = new LauncherController(root, baseUrl, LauncherConfig.SigningPublicKeyBase64,
                 settings.EffectiveParallelism);
 
@@ -76,6 +93,76 @@ public static class Program
             LauncherLog.Error("the launcher's pass failed", ex);
             return 1;
         }
+    }
+
+    /// <summary>
+    /// Replaces the launcher with a newer published one and starts it with the same arguments;
+    /// true when this process should then exit.
+    /// </summary>
+    private static async Task<bool> SelfUpdateAsync(HttpClient http, string baseUrl, string exePath, string[] argv, CancellationToken ct)
+    {
+        var current = Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0, 0);
+        var result = await new SelfUpdater(http, baseUrl, LauncherConfig.SigningPublicKeyBase64)
+            .CheckAndApplyAsync(current, exePath, ct);
+        switch (result.Status)
+        {
+            case SelfUpdateStatus.Updated:
+                Console.WriteLine(Textos.T($"The launcher was updated to {result.NewVersion}; restarting...",
+                    $"El launcher se actualizó a la versión {result.NewVersion}; reiniciando..."));
+                LauncherLog.Note($"self-update installed {result.NewVersion}; restarting");
+                // The downloaded launcher carries no execute bit.
+                if (!OperatingSystem.IsWindows())
+                {
+                    File.SetUnixFileMode(exePath, File.GetUnixFileMode(exePath)
+                        | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
+                }
+
+                using (Process.Start(exePath, argv)) { }
+                return true;
+            case SelfUpdateStatus.Skipped:
+                LauncherLog.Note($"self-update skipped: {result.Error}");
+                return false;
+            default:
+                return false;
+        }
+    }
+
+    private static async Task ShowNewsAsync(HttpClient http, string baseUrl, CancellationToken ct)
+    {
+        var news = await NewsService.FetchAsync(http, baseUrl, ct);
+        if (news.Count == 0) return;
+        Console.WriteLine(Textos.T("News:", "Noticias:"));
+        foreach (var item in news.Take(5))
+        {
+            Console.WriteLine($"  {item.Date}  {item.TituloVisible}");
+        }
+    }
+
+    private static async Task ShowServerStatusAsync(HttpClient http, string baseUrl, CancellationToken ct)
+    {
+        var status = await ServerStatusService.FetchAsync(http, baseUrl, ct);
+        if (status is null)
+        {
+            Console.WriteLine(Textos.T("Server status: unavailable.", "Estado del servidor: no disponible."));
+            return;
+        }
+
+        var now = DateTimeOffset.UtcNow;
+        var serverTime = now.ToOffset(TimeSpan.FromMinutes(status.UtcOffsetMinutes));
+        Console.WriteLine(status.Online
+            ? Textos.T($"Server: online, {status.PlayersOnline} player(s); server time {serverTime:HH:mm} ({status.TimeZoneLabel})",
+                $"Servidor: en línea, {status.PlayersOnline} jugador(es); hora del servidor {serverTime:HH:mm} ({status.TimeZoneLabel})")
+            : Textos.T($"Server: offline; server time {serverTime:HH:mm} ({status.TimeZoneLabel})",
+                $"Servidor: fuera de línea; hora del servidor {serverTime:HH:mm} ({status.TimeZoneLabel})"));
+        if (status.IsStale(now, status.ToleranceFor(TimeSpan.FromMinutes(5))))
+        {
+            Console.WriteLine(Textos.T("  (this status may be out of date)", "  (este estado puede estar desactualizado)"));
+        }
+
+        var ping = await LatencyProbe.MeasureBestAsync(status.GameHost, status.GamePort, ct: ct);
+        Console.WriteLine(ping is { } ms
+            ? Textos.T($"  Ping: {ms} ms", $"  Ping: {ms} ms")
+            : Textos.T("  Ping: unreachable", "  Ping: inalcanzable"));
     }
 
     /// <summary><c>--name value</c> pairs; a bare <c>--name</c> has the value "true".</summary>

@@ -8,7 +8,7 @@ using Microsoft.Extensions.FileProviders;
 
 namespace CrimsonLauncher.Stubs;
 
-/// <summary>Commands: keygen, publish, serve.</summary>
+/// <summary>Commands: keygen, publish, publish-launcher, serve.</summary>
 public static class ReleaseHost
 {
     public static async Task<int> Main(string[] argv)
@@ -30,6 +30,10 @@ public static class ReleaseHost
                     Many("critical"), Many("install-only"), options.ContainsKey("tag") ? One("tag") : "v" + version);
                 Console.WriteLine($"published {manifest.Version} (sequence {manifest.Sequence}, {manifest.Files.Count} files)");
                 return 0;
+            case "publish-launcher" when positional.Count == 3:
+                var info = PublishLauncher(positional[1], positional[2], One("key"), One("version"));
+                Console.WriteLine($"published launcher {info.Version} at {info.Url}");
+                return 0;
             case "serve" when positional.Count == 2:
                 var app = await ServeAsync(positional[1], One("urls"));
                 Console.WriteLine($"serving {Path.GetFullPath(positional[1])} on {string.Join(", ", app.Urls)}");
@@ -39,6 +43,7 @@ public static class ReleaseHost
                 Console.Error.WriteLine("""
                     usage: keygen
                            publish GAME_DIR OUT_DIR --key PRIVATE --version V --launch REL_PATH [--critical REL_PATH]... [--install-only REL_PATH]... [--tag TAG]
+                           publish-launcher EXE OUT_DIR --key PRIVATE --version V
                            serve DIR --urls http://127.0.0.1:PORT
                     """);
                 return 2;
@@ -96,6 +101,20 @@ public static class ReleaseHost
         WriteSigned(Path.Combine(latest, "manifest.lock"), manifestBytes, privateKey);
         File.WriteAllBytes(Path.Combine(latest, "mirror-index.json"), System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(index));
         return manifest;
+    }
+
+    /// <summary>
+    /// Copies the launcher to <c>launcher/&lt;version&gt;/</c> under <paramref name="outDir"/> and
+    /// writes the signed <c>launcher-version.json</c> that points at it with a relative url.
+    /// </summary>
+    public static LauncherUpdateInfo PublishLauncher(string exe, string outDir, string privateKey, string version)
+    {
+        var url = $"launcher/{version}/{Path.GetFileName(exe)}";
+        Directory.CreateDirectory(Path.Combine(outDir, "launcher", version));
+        File.Copy(exe, Path.Combine(outDir, url), overwrite: true);
+        var info = new LauncherUpdateInfo { Version = version, Sha256 = Hashing.Sha256Bytes(File.ReadAllBytes(exe)), Url = url };
+        WriteSigned(Path.Combine(outDir, "launcher-version.json"), info.ToUtf8Bytes(), privateKey);
+        return info;
     }
 
     /// <summary>Serves <paramref name="dir"/> as static files (ETag, Last-Modified, Range) on <paramref name="urls"/>.</summary>
