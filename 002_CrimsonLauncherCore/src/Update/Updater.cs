@@ -137,7 +137,7 @@ public sealed class Updater
                 await Parallel.ForEachAsync(plan.ToDownload, parallel, async (file, token) =>
                 {
                     await DownloadAsync(file, n => Report(file.Path, n, finished: false), token).ConfigureAwait(false);
-                    lock (state) state.Files[file.Path] = file.Sha256;
+                    lock (gate) state.Files[file.Path] = file.Sha256;
                     Report(file.Path, 0, finished: true);
                 }).ConfigureAwait(false);
 
