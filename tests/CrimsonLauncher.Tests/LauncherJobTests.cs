@@ -135,7 +135,8 @@ public class LauncherJobTests
         r.Reports.Clear();
         await r.Controller().PrepareAsync(r.Progress(), default);
         Assert.Equal(new string('c', 100_000), r.Installed("data/core.pak"));
-        Assert.Equal(60_000, r.Reports.Where(p => p.CurrentFile == core.Path).Max(p => p.BytesDone));
+        var last = r.Reports.Last(p => p.Phase == UpdatePhase.Downloading);
+        Assert.Equal(40_000, last.BytesTotal - last.BytesDone);
 
         // The manifest cache is fresh, so a dead origin is never asked.
         r.Reports.Clear();
