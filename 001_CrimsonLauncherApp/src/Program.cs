@@ -8,9 +8,9 @@ namespace CrimsonLauncher.App;
 
 /// <summary>
 /// The start: <c>CrimsonLauncher</c> (self-update, news, server status, prepare the game, then
-/// launch it),
-/// <c>--headless --install DIR</c> (install or update DIR) and <c>--headless --install-full DIR</c>
-/// (state rebuilt from the files on disk, then what is missing or wrong fetched).
+/// launch it), <c>--headless --install DIR</c> (install or update DIR) and
+/// <c>--headless --install-full DIR</c> (state rebuilt from the files on disk, then what is
+/// missing or wrong fetched).
 /// </summary>
 public static class Program
 {
@@ -53,6 +53,7 @@ public static class Program
                 await ShowNewsAsync(http, baseUrl, cts.Token);
                 await ShowServerStatusAsync(http, baseUrl, cts.Token);
             }
+
             var controller = new LauncherController(root, baseUrl, LauncherConfig.SigningPublicKeyBase64,
                 settings.EffectiveParallelism);
 
