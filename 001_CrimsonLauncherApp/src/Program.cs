@@ -136,6 +136,8 @@ public static class Program
         foreach (var item in news.Take(5))
         {
             Console.WriteLine($"  {item.Date}  {item.TituloVisible}");
+            Console.WriteLine($"      {item.CuerpoVisible}");
+            if (!string.IsNullOrWhiteSpace(item.Url)) Console.WriteLine($"      {item.Url}");
         }
     }
 
