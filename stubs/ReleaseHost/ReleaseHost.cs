@@ -1,5 +1,5 @@
 // STAND-IN: the publisher's release pipeline and its web hosting, which this project does not
-// hold. It writes the release layout that the launcher reads (shared/GUIDE.md) with the launcher's
+// hold. It writes the release layout that the launcher reads (README.md) with the launcher's
 // own signing code, and serves a folder through ASP.NET Core's static file middleware.
 using CrimsonLauncher.Core.Crypto;
 using CrimsonLauncher.Core.Manifest;
