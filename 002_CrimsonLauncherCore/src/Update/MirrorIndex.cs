@@ -41,7 +41,11 @@ public sealed class MirrorIndex
     [JsonPropertyName("sequence")]
     public long Sequence { get; init; }
 
+    /// <summary>
+    /// Populated in place, so the parsed index keeps the case-insensitive comparer.
+    /// </summary>
     [JsonPropertyName("objects")]
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, MirrorIndexEntry> Objects { get; init; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
