@@ -130,6 +130,8 @@ public class LauncherJobTests
         File.WriteAllText(partial, new string('x', 40_000));
         await Assert.ThrowsAsync<InvalidDataException>(() => r.Controller().PrepareAsync(r.Progress(), default));
         Assert.False(File.Exists(partial));
+        // The failed pass may leave another file's whole partial, which is reused without a report.
+        foreach (var left in Directory.GetFiles(Path.GetDirectoryName(partial)!, "*.partial")) File.Delete(left);
 
         File.WriteAllText(partial, new string('c', 40_000));
         r.Reports.Clear();
