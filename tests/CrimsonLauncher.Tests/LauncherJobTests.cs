@@ -93,7 +93,7 @@ public class LauncherJobTests
         var unreachable = await Assert.ThrowsAnyAsync<Exception>(() => r.Controller(ReleaseFixture.DeadUrl()).PrepareAsync(r.Progress(), default));
         Assert.StartsWith("Could not reach the update server.", UpdateFailure.Describe(unreachable));
 
-        await Assert.ThrowsAsync<SecurityException_ManifestUntrusted>(() =>
+        await Assert.ThrowsAsync<ManifestUntrustedException>(() =>
             r.Controller(publicKey: ManifestSignature.GenerateKeyPair().PublicKeyBase64).PrepareAsync(r.Progress(), default));
 
         var escaping = new ReleaseManifest { Version = "6", LaunchTarget = "x", Files = [new ManifestFile { Path = "../evil.txt", Sha256 = v1.Files[0].Sha256, Size = v1.Files[0].Size }] };

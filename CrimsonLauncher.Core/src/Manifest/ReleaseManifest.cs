@@ -66,8 +66,8 @@ public sealed class ManifestFile
 }
 
 /// <summary>A manifest whose signature does not verify against the launcher's public key.</summary>
-public sealed class SecurityException_ManifestUntrusted : Exception
+public sealed class ManifestUntrustedException : Exception
 {
-    public SecurityException_ManifestUntrusted(string url)
+    public ManifestUntrustedException(string url)
         : base($"The manifest at {url} is not signed by the release key.") { }
 }

@@ -145,7 +145,7 @@ public static class UpdateFailure
                 or MirrorIndexRejectedException
                 or MirrorRangeIgnoredException
                 or MirrorContentRangeMismatchException
-                or SecurityException_ManifestUntrusted)
+                or ManifestUntrustedException)
             {
                 return T("The main update server could not be reached, and the backup server's data could not be trusted. Please try again later, or contact support if this keeps happening.",
                          "No se pudo contactar al servidor principal de actualizaciones, y no se pudo confiar en los datos del servidor de respaldo. Prueba más tarde, o contacta a soporte si esto sigue pasando.");

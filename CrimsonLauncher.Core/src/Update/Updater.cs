@@ -190,7 +190,7 @@ public sealed class Updater
         var body = await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
         var signature = (await _http.GetStringAsync(url + ".sig", ct).ConfigureAwait(false)).Trim();
         if (!ManifestSignature.Verify(body, signature, _options.PublicKeyBase64))
-            throw new SecurityException_ManifestUntrusted(url);
+            throw new ManifestUntrustedException(url);
         return (body, response.Headers.ETag?.Tag);
     }
 
