@@ -72,8 +72,7 @@ public sealed class LauncherController
         var tampered = await IntegrityChecker.FindTamperedAsync(_manifest, _installRoot, progress, ct);
         if (tampered.Count > 0)
         {
-            // Sizes are summed as long so a large repair total cannot overflow.
-            progress.Report(new UpdateProgress(UpdatePhase.Verifying, 0, tampered.Sum(f => (long)f.Size),
+            progress.Report(new UpdateProgress(UpdatePhase.Verifying, 0, tampered.Sum(f => f.Size),
                 0, tampered.Count, ""));
 
             // Forget the recorded state of the failed files, then re-run the ordinary updater pass.
@@ -117,9 +116,8 @@ public sealed class LauncherController
 
         // Only the sequence number carries over from the previous state.
         var statePath = Path.Combine(_installRoot, ".crimson", "installed.json");
-        var existing = InstallState.Load(statePath);
         // Read now, because Save below overwrites the file with the rebuilt state.
-        long? previousSequence = existing.Sequence;
+        var previousSequence = InstallState.Load(statePath).Sequence;
 
         // Rebuild the state from the disk, then let the ordinary updater pass fetch whatever
         // is missing or wrong.

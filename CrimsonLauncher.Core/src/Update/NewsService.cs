@@ -29,10 +29,10 @@ public sealed class NewsItem
     /// Falls back to Title when EnEspanol is off or the Spanish title is null or whitespace-only.
     /// </summary>
     [JsonIgnore]
-    public string TituloVisible => CrimsonLauncher.Core.Localization.Textos.EnEspanol && !string.IsNullOrWhiteSpace(TitleEs) ? TitleEs! : Title;
+    public string TituloVisible => CrimsonLauncher.Core.Localization.Textos.EnEspanol && !string.IsNullOrWhiteSpace(TitleEs) ? TitleEs : Title;
 
     [JsonIgnore]
-    public string CuerpoVisible => CrimsonLauncher.Core.Localization.Textos.EnEspanol && !string.IsNullOrWhiteSpace(BodyEs) ? BodyEs! : Body;
+    public string CuerpoVisible => CrimsonLauncher.Core.Localization.Textos.EnEspanol && !string.IsNullOrWhiteSpace(BodyEs) ? BodyEs : Body;
 }
 
 internal sealed class NewsFeed
